@@ -33,6 +33,11 @@ namespace Ini
             }          
         }
 
+        public IniFile(string INIPath)
+        {
+            path = INIPath;
+        }
+
         public void IniWriteValue(string Section,string Key,string Value)
         {
            WritePrivateProfileString(Section,Key,Value, this.path);

@@ -1,7 +1,7 @@
 using MileRen.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DordaVik.Common;
+using Ini;
 using DordaVik.Variables;
 using System;
 using System.IO;
