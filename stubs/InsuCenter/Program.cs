@@ -44,7 +44,7 @@ namespace InsuCenter
             string path = context.Request.Url.AbsolutePath;
             string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
             JObject request;
-            try { request = JObject.Parse(body); }
+            try { request = JObject.Parse(body == "" ? "{}" : body); }
             catch (Exception) { Reply(context, 400, Encoding.UTF8.GetBytes("the body is not JSON")); return; }
 
             string download = (string)request.SelectToken("input.fsDownloadIn.filename");

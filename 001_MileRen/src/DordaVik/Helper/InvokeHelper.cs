@@ -226,7 +226,7 @@ namespace DordaVik.Helper
             try
             {
                 //初始化HTTP请求
-                Global.writeLog(string.Format("调用中心{0}接口入参:{1}", data, Global.curEvt.URL));
+                Global.writeLog(string.Format("调用中心{0}接口入参:{1}", Global.curEvt.URL, data));
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(Global.curEvt.URL);
 
                 httpWebRequest.Method = "POST";
@@ -669,6 +669,9 @@ namespace DordaVik.Helper
                 Global.curEvt.URL = Global.inf.centerURL;
 
                 int result = this.invokeDownloadFileByDLL(Global.inf.hospitalNO, Global.inf.CreditID, Global.inf.BusinessID, data.ToString(), ref retVal, ref pErrMsg);
+                byte[] fileData = Encoding.Default.GetBytes(retVal);
+                fs.Write(fileData, 0, fileData.Length);
+                fs.Close();
                 if (result == 0)
                 {
                     dynamic retJson = new JObject();
