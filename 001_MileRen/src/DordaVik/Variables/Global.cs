@@ -44,13 +44,17 @@ namespace DordaVik.Variables
             public string psn_no, name, IDType, IDNO, insuplc_admdvs, ecToken, mdtrtcertNO, certType, certNO;
         }
 
+        private static string logPath()
+        {
+            return new IniFile(curEvt.path + "\\INSUConfigure.ini").IniReadLogPath();
+        }
+
         /// <summary>
         /// 写日志到 INSUConfigure.ini [LOG] path 目录
         /// </summary>
         public static void writeLog(string msg)
         {
-            string logPath = new IniFile(curEvt.path + "\\INSUConfigure.ini").IniReadLogPath();
-            new FileClass().WriteLogFile(logPath, msg);
+            new FileClass().WriteLogFile(logPath(), msg);
         }
 
         public static void writeLog(string title, string inParam, string outParam)
@@ -63,8 +67,7 @@ namespace DordaVik.Variables
         /// </summary>
         public static void writeLog_Iris(string msg)
         {
-            string logPath = new IniFile(curEvt.path + "\\INSUConfigure.ini").IniReadLogPath();
-            new FileClass().WriteLogFile(logPath + "\\Iris", msg);
+            new FileClass().WriteLogFile(logPath() + "\\Iris", msg);
         }
 
         public static void writeLog_Iris(string title, string inParam, string outParam)
