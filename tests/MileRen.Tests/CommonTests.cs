@@ -1,5 +1,6 @@
 using System;
 using MileRen.Common;
+using Org.BouncyCastle.Crypto;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -20,6 +21,8 @@ public class Sm2CryptoTests
         string cipher = crypto.Encrypt(new Sm2Crypto { PublicKey = publicKey, Str = "医保 SM2 test" });
         Assert.Equal(2 * (Encoding("医保 SM2 test") + 97), cipher.Length);
         Assert.Equal("医保 SM2 test", crypto.Decrypt(new Sm2Crypto { PrivateKey = privateKey, Str = cipher }));
+        string altered = cipher.Substring(0, 130) + (cipher[130] == '0' ? '1' : '0') + cipher.Substring(131);
+        Assert.Throws<InvalidCipherTextException>(() => crypto.Decrypt(new Sm2Crypto { PrivateKey = privateKey, Str = altered }));
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Math.EC;
+using Org.BouncyCastle.Utilities;
 using System;
 using System.Text;
 using static Org.BouncyCastle.Utilities.Encoders.Hex;
@@ -99,7 +100,12 @@ namespace MileRen.Common
             Cipher cipher = new Cipher();
             cipher.InitDec(userD, c1P);
             cipher.Decrypt(c2);
-            cipher.Dofinal(c3);
+            byte[] c3Computed = new byte[32];
+            cipher.Dofinal(c3Computed);
+            if (!Arrays.ConstantTimeAreEqual(c3, c3Computed))
+            {
+                throw new InvalidCipherTextException("invalid cipher text");
+            }
 
             // The returned array is c2 as it stands after cipher.Decrypt.
             return c2;
