@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Windows.Forms;
 using DordaVik.Variables;
 using HttpServices;
@@ -69,6 +70,7 @@ public class PluginJobTests
     {
         var card = new ReadYBCard();
         Assert.Equal("7", (string)JObject.Parse(card.HISService(HisInput, "查询"))["result"][0]["id"]);
+        Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls));
         Assert.Equal("7", (string)JObject.Parse(card.InsuService(HisInput, "中间件"))["result"][0]["id"]);
         Global.hisConfig.ip = "http://127.0.0.1:1";
         JObject down = JObject.Parse(card.HISService(HisInput, "查询"));
@@ -138,6 +140,7 @@ public class PluginJobTests
     {
         var rest = new RestClient();
         Assert.Equal("7", (string)JObject.Parse(rest.HISHTTPServices(HisInput, "http://127.0.0.1:18600", "his", "Basic x"))["result"][0]["id"]);
+        Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls));
         Assert.Equal("0", (string)JObject.Parse(rest.Get("http://127.0.0.1:18600", "his"))["errorCode"]);
 
         string ini = Application.StartupPath + "//INSUConfigure.ini";

@@ -89,7 +89,7 @@ namespace HttpServices
         public string Post(string data, string hisip, string hisurl, string hisauthorization)
         {
             string httpUrl = string.Format("{0}/{1}", hisip, hisurl);
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             var request = (HttpWebRequest)WebRequest.Create(httpUrl);
             byte[] payload = Encoding.GetEncoding("UTF-8").GetBytes(data);
             request.Method = "POST";

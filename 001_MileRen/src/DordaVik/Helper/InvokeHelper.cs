@@ -144,7 +144,7 @@ namespace DordaVik.Helper
             {
                 serviceURL = this.serviceURL;
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 //1、初始化HTTP请求
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(serviceURL);
                 byte[] bytes = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(data);//body部分的数据的编码方式
