@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -13,45 +14,73 @@ public class DesignFormTests
 
     public DesignFormTests(StandIns standIns) { this.standIns = standIns; }
 
-    [Fact]
-    public void SaveInTheDesignerStoresTheEditedTemplateAtTheHis()
+    /// <summary>Opens the designer, types xml, presses Save the given times (answering each message box), closes it.</summary>
+    private static DesignForm Design(string templateID, string dataIP, string xml, int saves, out string[] shown, out Exception escaped)
     {
         var inParams = new JObject
         {
             ["session"] = new JArray(new JObject { ["userID"] = "1" }),
             ["params"] = new JArray(new JObject
             {
-                ["reportTemplateDate"] = new JObject { ["reportTemplate"] = new JObject { ["templateID"] = "T9", ["printer"] = "", ["contentXML"] = "<Report/>" } },
-                ["dataURL"] = new JObject { ["dataIP"] = "http://127.0.0.1:18600", ["urlAddress"] = "his", ["authorization"] = "Basic x" }
+                ["reportTemplateDate"] = new JObject { ["reportTemplate"] = new JObject { ["templateID"] = templateID, ["printer"] = "", ["contentXML"] = "<Report/>" } },
+                ["dataURL"] = new JObject { ["dataIP"] = dataIP, ["urlAddress"] = "his", ["authorization"] = "Basic x" }
             })
         };
         var form = new DesignForm(inParams.ToString()) { dataResultObj = JObject.Parse("{\"title\":\"结算单\",\"items\":[{\"code\":\"1\"}]}") };
-        string[] shown = null;
-        bool saved = false, answered = false;
+        string[] listed = null;
+        Exception caught = null;
+        int clicks = 0, answers = 0;
         using (StandIns.Drive(open =>
         {
-            if (open is DesignerForm && !saved)
+            if (open is DesignerForm && clicks < saves && answers == clicks)
             {
-                saved = true;
-                shown = ((ListBox)open.Controls.Find("dataList", true)[0]).Items.Cast<string>().ToArray();
-                open.Controls.Find("xmlBox", true)[0].Text = "<Report Edited=\"1\"/>";
-                open.BeginInvoke((MethodInvoker)(() => StandIns.Click(open, "saveButton")));
+                if (clicks++ == 0)
+                {
+                    listed = ((ListBox)open.Controls.Find("dataList", true)[0]).Items.Cast<string>().ToArray();
+                    open.Controls.Find("xmlBox", true)[0].Text = xml;
+                }
+                open.BeginInvoke((MethodInvoker)(() =>
+                {
+                    try { StandIns.Click(open, "saveButton"); }
+                    catch (Exception e) { caught = e; answers++; }    // escaped the save handler: no message box
+                }));
             }
             else if (!(open is DesignerForm) && !(open is DesignForm))
             {
-                answered = true;    // the message box that tells how the save went
+                answers++;    // the message box that tells how the save went
                 open.Close();
             }
-            else if (answered && (open is DesignerForm || Application.OpenForms.OfType<DesignerForm>().Count() == 0))
+            else if (answers >= saves && (open is DesignerForm || Application.OpenForms.OfType<DesignerForm>().Count() == 0))
             {
                 open.Close();
             }
         }))
             form.ShowDialog();
+        shown = listed;
+        escaped = caught;
+        return form;
+    }
+
+    [Fact]
+    public void SaveInTheDesignerStoresTheEditedTemplateAtTheHisAndOnlyTheOpenDesignerSaves()
+    {
+        DesignForm form = Design("T9", "http://127.0.0.1:18600", "<Report Edited=\"1\"/>", 1, out string[] shown, out _);
 
         Assert.Equal(new[] { "title = 结算单", "items (1 rows)" }, shown);
         Assert.Equal("<Report Edited=\"1\"/>", File.ReadAllText(Path.Combine(standIns.DataDir, "template_T9.xml")));
         Assert.Equal("0", (string)JObject.Parse(form.outstring)["errorCode"]);
+
+        Design("T10", "http://127.0.0.1:18600", "<Report Edited=\"2\"/>", 1, out _, out _);
+        Assert.Equal("<Report Edited=\"2\"/>", File.ReadAllText(Path.Combine(standIns.DataDir, "template_T10.xml")));
+        Assert.Equal("<Report Edited=\"1\"/>", File.ReadAllText(Path.Combine(standIns.DataDir, "template_T9.xml")));
+    }
+
+    [Fact]
+    public void EverySaveThatFailsIsShownAndLeftInOutstring()
+    {
+        DesignForm form = Design("T11", "http://127.0.0.1:1", "<Report/>", 2, out _, out Exception escaped);
+        Assert.Null(escaped);
+        Assert.Equal("-1", (string)JObject.Parse(form.outstring)["errorCode"]);
     }
 
     [Fact]

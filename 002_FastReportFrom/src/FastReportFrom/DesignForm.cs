@@ -76,6 +76,12 @@ namespace FastReportFrom
             dReport.Design();
         }
 
+        private void DesignForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            Config.DesignerSettings.CustomSaveDialog -= DesignerSettings_CustomSaveDialog;
+            Config.DesignerSettings.CustomSaveReport -= DesignerSettings_CustomSaveReport;
+        }
+
         private void DesignerSettings_CustomSaveDialog(object sender, OpenSaveDialogEventArgs e)
         {
             e.FileName = "";
@@ -133,8 +139,8 @@ namespace FastReportFrom
                 }
                 catch (Exception ex)
                 {
-                    jObject.Add("errorCode", "-1");
-                    jObject.Add("errorMessage", ex.Message);
+                    jObject["errorCode"] = "-1";
+                    jObject["errorMessage"] = ex.Message;
                     outstring = jObject.ToString();
                     MessageBox.Show(ex.Message);
                 }
@@ -180,6 +186,7 @@ namespace FastReportFrom
             this.Name = "DesignForm";
             this.Text = "DesignForm";
             this.Load += new EventHandler(this.DesignForm_Load);
+            this.FormClosed += new FormClosedEventHandler(this.DesignForm_FormClosed);
             ((ISupportInitialize)(this.designerControl1)).EndInit();
             this.ResumeLayout(false);
         }
