@@ -471,6 +471,8 @@ namespace DordaVik.Helper
             string pErrMsg = string.Empty;
             int iRet = 0;
             string strValue = "";
+            FileStream fs = null;
+            Stream stream1 = null;
             try
             {
                 JObject outputJSON = JObject.Parse(data);
@@ -489,7 +491,7 @@ namespace DordaVik.Helper
                     System.IO.File.Delete(savePath);
                 }
 
-                FileStream fs = new FileStream(savePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                fs = new FileStream(savePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 Global.curEvt.URL = Global.inf.downURL;
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(Global.curEvt.URL);
 
@@ -516,6 +518,7 @@ namespace DordaVik.Helper
                     writer = null;
                     iRet = -100;
                     pErrMsg = "连接服务器失败!";
+                    throw new WebException(pErrMsg);
                 }
 
                 writer.Write(bytes, 0, bytes.Length);
@@ -526,7 +529,7 @@ namespace DordaVik.Helper
 
 
                 //创建本地文件写入流
-                Stream stream1 = retJObjSON.GetResponseStream();//从服务器接收信息到本地保存
+                stream1 = retJObjSON.GetResponseStream();//从服务器接收信息到本地保存
 
                 byte[] buffer = new byte[1024];
 
@@ -567,6 +570,8 @@ namespace DordaVik.Helper
             }
             finally
             {
+                fs?.Close();
+                stream1?.Close();
                 Global.writeLog("DownloadCenterFile(" + Global.curEvt.URL + ")", data, strValue);
             }
         }

@@ -46,7 +46,7 @@ namespace MileRen.Common
         {
             if (joObject.ContainsKey(key))
             {
-                Global.writeLog(String.Format("当前对象[{0}]的类型为:{1}", key, joObject.GetValue(key).Type.GetType()));
+                Global.writeLog(String.Format("当前对象[{0}]的类型为:{1}", key, joObject.GetValue(key).Type));
             }
             // String values are left alone, so a second call does nothing. Other values must be
             // integer milliseconds, or Int64.Parse throws.
