@@ -233,9 +233,7 @@ namespace DordaVik.Helper
 
                 httpWebRequest.ContentType = "application/json";
 
-                string postData = data;
-
-                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(postData);
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(data);
                 httpWebRequest.ContentLength = bytes.Length;
 
                 Stream newStream = httpWebRequest.GetRequestStream();
@@ -472,12 +470,12 @@ namespace DordaVik.Helper
             int iRet = 0;
             string strValue = "";
             FileStream fs = null;
-            Stream stream1 = null;
+            Stream responseStream = null;
             try
             {
-                JObject outputJSON = JObject.Parse(data);
-                var inParamPlain = Utils.removeWrapper(outputJSON);
-                string fileName = (string)outputJSON["input"]["fsDownloadIn"]["filename"];
+                JObject inputJSON = JObject.Parse(data);
+                var inParamPlain = Utils.removeWrapper(inputJSON);
+                string fileName = (string)inputJSON["input"]["fsDownloadIn"]["filename"];
 
                 string savePath = Global.curEvt.path + "\\Download\\" + fileName;
                 checkDownloadPath(savePath);
@@ -500,7 +498,7 @@ namespace DordaVik.Helper
                 request.ContentType = "application/json";
 
 
-                string jsonParam = JsonHelper.toJsonString(outputJSON);
+                string jsonParam = JsonHelper.toJsonString(inputJSON);
 
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(jsonParam);
 
@@ -525,17 +523,17 @@ namespace DordaVik.Helper
 
                 writer.Close();
 
-                HttpWebResponse retJObjSON = ((HttpWebResponse)request.GetResponse());
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
 
                 //创建本地文件写入流
-                stream1 = retJObjSON.GetResponseStream();//从服务器接收信息到本地保存
+                responseStream = response.GetResponseStream();//从服务器接收信息到本地保存
 
                 byte[] buffer = new byte[1024];
 
                 int size = 0;
 
-                int result = stream1.Read(buffer, 0, buffer.Length);
+                int result = responseStream.Read(buffer, 0, buffer.Length);
 
                 while (result > 0)
                 {
@@ -543,35 +541,35 @@ namespace DordaVik.Helper
                     //数据写入本地保存的文件
                     fs.Write(buffer, 0, result);
 
-                    result = stream1.Read(buffer, 0, buffer.Length);
+                    result = responseStream.Read(buffer, 0, buffer.Length);
 
                 }
                 fs.Close();
-                stream1.Close();
+                responseStream.Close();
 
 
-                dynamic retJson2 = new JObject();
-                retJson2.errorCode = iRet;
-                retJson2.errorMessage = pErrMsg;
-                retJson2.filePath = savePath;
-                strValue = retJson2.ToString();
-                return retJson2;
+                dynamic retJson = new JObject();
+                retJson.errorCode = iRet;
+                retJson.errorMessage = pErrMsg;
+                retJson.filePath = savePath;
+                strValue = retJson.ToString();
+                return retJson;
             }
             catch (Exception ex)
             {
                 iRet = -100;
                 pErrMsg = ex.Message;
-                dynamic retJson3 = new JObject();
-                retJson3.errorCode = iRet;
-                retJson3.errorMessage = pErrMsg;
-                retJson3.filePath = "";
-                strValue = retJson3.ToString();
-                return retJson3;
+                dynamic retJson = new JObject();
+                retJson.errorCode = iRet;
+                retJson.errorMessage = pErrMsg;
+                retJson.filePath = "";
+                strValue = retJson.ToString();
+                return retJson;
             }
             finally
             {
                 fs?.Close();
-                stream1?.Close();
+                responseStream?.Close();
                 Global.writeLog("DownloadCenterFile(" + Global.curEvt.URL + ")", data, strValue);
             }
         }
@@ -604,7 +602,7 @@ namespace DordaVik.Helper
         }
 
         //通过OCX技术进行业务交互
-        private int invokeBusiessByOCX(string fixmedins_code, string infosyscode, string infosyssign, string inputData, ref string outputData, ref string pErrMsg)
+        private int invokeBusinessByOCX(string fixmedins_code, string infosyscode, string infosyssign, string inputData, ref string outputData, ref string pErrMsg)
         {
             pErrMsg = "";
             outputData = "";
@@ -655,8 +653,8 @@ namespace DordaVik.Helper
             string retVal = "";
             try
             {
-                JObject outputJSON = JObject.Parse(data);
-                string fileName = (string)outputJSON["input"]["fsDownloadIn"]["filename"];
+                JObject inputJSON = JObject.Parse(data);
+                string fileName = (string)inputJSON["input"]["fsDownloadIn"]["filename"];
 
                 string savePath = Global.curEvt.path + "\\Download\\" + fileName;
                 checkDownloadPath(savePath);
@@ -796,7 +794,7 @@ namespace DordaVik.Helper
         }
 
         //通过DLL技术进行业务交互
-        private int invokeBusiessByDLL(string inputData, ref string outputData, ref string pErrMsg)
+        private int invokeBusinessByDLL(string inputData, ref string outputData, ref string pErrMsg)
         {
             pErrMsg = "";
             outputData = "";
@@ -834,7 +832,7 @@ namespace DordaVik.Helper
             }
         }
 
-        private int invokeBusiessWByDLL(string inputData, ref string outputData, ref string pErrMsg)
+        private int invokeBusinessWByDLL(string inputData, ref string outputData, ref string pErrMsg)
         {
             pErrMsg = "";
             outputData = "";
