@@ -25,7 +25,7 @@ namespace MileRen.Common
             // the first five digits of a random number. The face check and ec.query share it.
             Random ran = new Random();
             int num = ran.Next();
-            string binessid = DateTime.Now.ToString("yyyyMMddHHmmss") + DordaVik.Variables.Global.inf.hospitalNO + num.ToString().Substring(0, 5);
+            string bizNo = DateTime.Now.ToString("yyyyMMddHHmmss") + DordaVik.Variables.Global.inf.hospitalNO + num.ToString().Substring(0, 5);
             ECTokenData tokendata = new ECTokenData();
             tokendata.orgId = Variables.Global.inf.hospitalNO;
             tokendata.operatorId = Variables.Global.user.ID;
@@ -33,7 +33,7 @@ namespace MileRen.Common
             tokendata.officeId = Variables.Global.user.officeID;
             tokendata.officeName = Variables.Global.user.officeName;
             tokendata.businessType = Variables.Global.businessType;
-            tokendata.outBizNo = binessid;
+            tokendata.outBizNo = bizNo;
             tokendata.extData = "";
 
             // Only "0", "1" and "2" are handled. Any other value sends ec.query with neither
@@ -44,14 +44,14 @@ namespace MileRen.Common
             }
             else if (EcCertDecodeType == "1")    //扫电子凭证获取信息
             {
-                tokendata.outBizNo = binessid;
+                tokendata.outBizNo = bizNo;
             }
             else if (EcCertDecodeType == "2")   //人脸认定获取信息
             { 
                 string outParam = "";
                 // The face check runs before ec.query. If it returns no result, ec.query is never
                 // called and the current patient is left unchanged.
-                faceAuth(out outParam, binessid);
+                faceAuth(out outParam, bizNo);
                 if (!string.IsNullOrEmpty(outParam))
                 {
                     tokendata.authNo = outParam;
@@ -94,11 +94,11 @@ namespace MileRen.Common
         }
 
         //调用驱动交易方法
-        private static void callECQuery(ECTokenData eCToken, string transType, out string sOutPar)
+        private static void callECQuery(ECTokenData tokenData, string transType, out string sOutPar)
         {
             ECTokenInput input = new ECTokenInput();
-            input.data = eCToken;
-            input.orgId = eCToken.orgId;
+            input.data = tokenData;
+            input.orgId = tokenData.orgId;
             input.transType = transType;
             input.extra = "";
             StringBuilder strUrl = new StringBuilder(Variables.Global.inf.ecURL);
@@ -112,7 +112,7 @@ namespace MileRen.Common
             sOutPar = outDataString;
             // The reply must parse as JSON, or JObject.Parse throws. Any code other than "0" is
             // logged and turned into an empty result.
-            string infocode = JsonHelper.getDestValue(JObject.Parse(outDataString), "code"); ;
+            string infocode = JsonHelper.getDestValue(JObject.Parse(outDataString), "code");
             if (infocode != "0")
             {
                 Variables.Global.writeLog("调用认证接口" + transType + "失败：" + outDataString);
