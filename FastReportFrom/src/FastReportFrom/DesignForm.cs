@@ -22,7 +22,7 @@ namespace FastReportFrom
 	{
         private Report dReport;
         private JObject jObject = new JObject();
-        private JObject inPutParamsObj;
+        private JObject inParamsObj;
         private JObject reportTemplateDateObj;
         public JObject dataResultObj;
         private DesignerControl designerControl1;
@@ -35,9 +35,9 @@ namespace FastReportFrom
             try
             {
                 InitializeComponent();
-                inPutParamsObj = JObject.Parse(inParams);
-                var parmas = inPutParamsObj["params"][0];
-                reportTemplateDateObj = JObject.FromObject(parmas["reportTemplateDate"]);
+                inParamsObj = JObject.Parse(inParams);
+                var param = inParamsObj["params"][0];
+                reportTemplateDateObj = JObject.FromObject(param["reportTemplateDate"]);
                 templateID = reportTemplateDateObj["reportTemplate"]["templateID"].ToString();
             }
             catch (Exception e)
@@ -96,36 +96,31 @@ namespace FastReportFrom
             using (MemoryStream stream = new MemoryStream())
             {
                 report.Save(stream);
-                byte[] bytes = stream.ToArray();
-                string s = Encoding.UTF8.GetString(bytes);
-
-                byte[] fromBytes = Encoding.UTF8.GetBytes(s);
-                string str1 = Encoding.UTF8.GetString(fromBytes,0,fromBytes.Length);
+                byte[] fromBytes = stream.ToArray();
+                string contentXML = Encoding.UTF8.GetString(fromBytes);
                 byte[] toBytes = { 239, 187, 191};  //ef bb bf
                  if(fromBytes[0]==toBytes[0]&&fromBytes[1]==toBytes[1]&&fromBytes[2]==toBytes[2])
                 {
                     int readSize = fromBytes.Length - 3;
                     byte[] readUnicode = new byte[readSize];
                     Buffer.BlockCopy(fromBytes, 3, readUnicode,0,readSize); 
-                    str1 = Encoding.UTF8.GetString(readUnicode);
+                    contentXML = Encoding.UTF8.GetString(readUnicode);
                 }
                
                 try
                 {                   
-                    JObject obj1=new JObject();
-                    JArray parObj1 = new JArray();
-                    JArray subArray = parObj1;
+                    JObject saveObj = new JObject();
+                    JArray parObj = new JArray();
                     JObject subPar = new JObject();
                     subPar.Add("templateID", templateID);
-                    subPar.Add("contentXML", str1);
-                    subArray.Add(subPar);
-                    JArray parObj = parObj1;
-                    obj1.Add("params", parObj);
-                    obj1.Add("code", "01040307");
-                    obj1.Add("session", inPutParamsObj["session"]);  
-                    var data = inPutParamsObj["params"][0]["dataURL"];
+                    subPar.Add("contentXML", contentXML);
+                    parObj.Add(subPar);
+                    saveObj.Add("params", parObj);
+                    saveObj.Add("code", "01040307");
+                    saveObj.Add("session", inParamsObj["session"]);  
+                    var data = inParamsObj["params"][0]["dataURL"];
                     RestClient restclient = new RestClient();
-                    string response = restclient.HISHTTPServices(obj1.ToString(), data["dataIP"].ToString(), data["urlAddress"].ToString(), data["authorization"].ToString());                    
+                    string response = restclient.HISHTTPServices(saveObj.ToString(), data["dataIP"].ToString(), data["urlAddress"].ToString(), data["authorization"].ToString());                    
                     JObject json = JObject.Parse(response);
                     string errorCode = json["errorCode"].ToString();
                     string errorMessage = json["errorMessage"].ToString();
